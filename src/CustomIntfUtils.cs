@@ -1,5 +1,6 @@
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
+using PrilaRo.Mes.DBMServer.Services;
 
 namespace PrilaRo.Mes.DBMServer
 {

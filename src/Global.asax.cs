@@ -15,6 +15,7 @@ namespace PrilaRo.Mes.DBMServer
         protected void Application_Start(object sender, EventArgs e)
         {
             log4net.Config.XmlConfigurator.Configure();
+            AuthenticationService.CreatingCookie += AuthenticationService_CreatingCookie;
         }
 
         void AuthenticationService_CreatingCookie(object sender, CreatingCookieEventArgs e)

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Data.Services.Providers;
 using System.IO;
 using System.ServiceModel;
@@ -27,7 +27,7 @@ namespace PrilaRo.Mes.DBMServer.Services
         IEntityHasStream m_cachedEntity;    // 事务实例对象
 
         CustomDataModel.CustomEntities m_context;
-        System.Data.Objects.ObjectContext m_objectContext;
+        System.Data.Entity.Core.Objects.ObjectContext m_objectContext;
 
         #region Construct/Destruct
         /// <summary>
@@ -66,7 +66,7 @@ namespace PrilaRo.Mes.DBMServer.Services
                 var entity = m_objectContext.ObjectStateManager.GetObjectStateEntry(m_cachedEntity);
 
                 // 提交成功
-                if (entity.State == System.Data.EntityState.Unchanged)
+                if (entity.State == System.Data.Entity.EntityState.Unchanged)
                 {
                     File.Copy(m_tempFilePath, filePath, true);
                     File.Delete(m_tempFilePath);
@@ -203,7 +203,7 @@ namespace PrilaRo.Mes.DBMServer.Services
             else
             {
                 return new FileStream(GetEntityFilePath(entityObj),
-                                      FileMode.OpenOrCreate,
+                                      FileMode.Create,
                                       FileAccess.Write,
                                       FileShare.ReadWrite);
             }

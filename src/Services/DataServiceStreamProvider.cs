@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Data.Services;
 using System.Data.Services.Providers;
 using System.IO;
@@ -219,7 +220,7 @@ namespace PrilaRo.Mes.DBMServer.Services
             {
                 string filePath = GetEntityFilePath(entityObject);
 
-                stream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                stream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
             }
 
             return stream;

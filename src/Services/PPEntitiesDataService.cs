@@ -1,5 +1,5 @@
 using System;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Security.Principal;
 using System.Web.Configuration;
@@ -11,7 +11,7 @@ using System.Data.Services.Providers;
 using System.Web;
 using System.Reflection;
 using System.ServiceModel.Web;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity.Core.Objects.DataClasses;
 
 namespace PrilaRo.Mes.DBMServer.Services
 {
@@ -342,7 +342,7 @@ namespace PrilaRo.Mes.DBMServer.Services
         {
             if (recipeNumber <= 0)
             {
-                throw new ArgumentNullException("bomNumber");
+                throw new ArgumentNullException("recipeNumber");
             }
 
             this.VerifyUserAuthenticated();

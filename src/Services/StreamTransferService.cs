@@ -49,7 +49,9 @@ namespace PrilaRo.Mes.DBMServer.Services
                 return new StreamDownloadResponse()
                     {
                         AResult = false,
-                        ErrorMessage = string.Format("服务端文件下载异常，异常原因：{0}", ex.Message)
+                        ErrorMessage = string.Format("服务端文件下载异常，异常原因：{0}", ex.Message),
+                        // Mono's WCF drops a reply whose stream body is null: a failure carries an empty one.
+                        Stream = Stream.Null
                     };
             }
         }

@@ -119,7 +119,8 @@ namespace PrilaRo.Mes.DBMServer.Services.DBManage
 
                 //打开进程并执行备份
                 Process backupProcess = new Process();
-                backupProcess.StartInfo.FileName = HostingEnvironment.MapPath(batchFilePath);
+                backupProcess.StartInfo.FileName = "cmd.exe";
+                backupProcess.StartInfo.Arguments = "/c \"" + HostingEnvironment.MapPath(batchFilePath) + "\"";
                 backupProcess.StartInfo.CreateNoWindow = true;
                 backupProcess.Start();
                 backupProcess.WaitForExit();

@@ -1,0 +1,2 @@
+<%-- The sign-in stand-in of stubs/ApplicationServices. --%>
+<%@ WebService Language="C#" Class="System.Web.ApplicationServices.AuthenticationService, ApplicationServices.StandIn" %>
