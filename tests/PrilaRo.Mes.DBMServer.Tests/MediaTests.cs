@@ -121,10 +121,12 @@ namespace PrilaRo.Mes.DBMServer.Tests
             JArray userFiles = JArray.Parse(Backend.Get("CustomEntitiesDataService.svc/USER_FILE"));
             JArray images = JArray.Parse(Backend.Get("PPEntitiesDataService.svc/QC_INSP_ORDER_IMAGE"));
             JObject userFile = JObject.Parse(Backend.Get(UserFile + "(" + first + ")"));
+            JObject oneImage = JObject.Parse(Backend.Get(Image + "(" + image + ")"));
 
             Assert.Equal(100, userFiles.Count);
             Assert.Contains(images, i => (decimal)i["FILE_NO"] == image && (decimal)i["ORDER_NO"] == 3);
             Assert.Equal(first, (decimal)userFile["FILE_NO"]);
+            Assert.Equal("one.png", (string)oneImage["PATH"]);
             Assert.Equal(404, Backend.GetError("CustomEntitiesDataService.svc/NO_SUCH_SET").Item1);
             Assert.Equal(404, Backend.GetError(UserFile + "(0)").Item1);
         }
