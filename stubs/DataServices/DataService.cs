@@ -45,7 +45,7 @@ namespace System.Data.Services
 
         public Exception Exception { get; set; }
 
-        public bool UseVerboseErrors { get; private set; }
+        internal bool UseVerboseErrors { get; private set; }
     }
 
     public sealed class DataServiceOperationContext
