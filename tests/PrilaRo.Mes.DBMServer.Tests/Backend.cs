@@ -22,6 +22,8 @@ namespace PrilaRo.Mes.DBMServer.Tests
 
         public static readonly string Services = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("BACKEND_PORT") ?? "8080") + "/Services/";
 
+        private static readonly string ConnectionString = XDocument.Load(Path.Combine(Root, "src/Web.config")).Descendants("connectionStrings").Elements("add").First().Attribute("connectionString").Value;
+
         public static readonly HttpClient Http = new HttpClient(new HttpClientHandler { UseCookies = false });
 
         public static HttpResponseMessage Send(HttpMethod method, string path, HttpContent content = null)
@@ -62,8 +64,7 @@ namespace PrilaRo.Mes.DBMServer.Tests
 
         public static object Sql(string sql, params object[] values)
         {
-            string connectionString = XDocument.Load(Path.Combine(Root, "src/Web.config")).Descendants("connectionStrings").Elements("add").First().Attribute("connectionString").Value;
-            using (var connection = new NpgsqlConnection(connectionString))
+            using (var connection = new NpgsqlConnection(ConnectionString))
             using (var command = new NpgsqlCommand(sql, connection))
             {
                 for (int i = 0; i < values.Length; i++)
