@@ -7,11 +7,16 @@ using System.Web.Hosting;
 using System.Web.SessionState;
 using System.Web.ApplicationServices;
 using System.Web.Security;
+using System.Web.Configuration;
 
 namespace PrilaRo.Mes.DBMServer
 {
     public class Global : HttpApplication
     {
+        // 允许携带凭据跨域调用的客户端页面来源（Web.config: CorsAllowedOrigins，以逗号分隔）
+        private static readonly string[] s_allowedOrigins = (WebConfigurationManager.AppSettings["CorsAllowedOrigins"] ?? string.Empty)
+            .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(origin => origin.Trim()).ToArray();
+
         protected void Application_Start(object sender, EventArgs e)
         {
             log4net.Config.XmlConfigurator.Configure();
@@ -38,7 +43,7 @@ namespace PrilaRo.Mes.DBMServer
         {
             HttpRequest request = HttpContext.Current.Request;
 
-            if (request.Headers.AllKeys.Contains("Origin"))
+            if (request.Headers.AllKeys.Contains("Origin") && s_allowedOrigins.Contains(request.Headers["Origin"], StringComparer.OrdinalIgnoreCase))
             {
                 HttpContext.Current.Response.AddHeader("Access-Control-Allow-Origin", request.Headers["Origin"]);
                 HttpContext.Current.Response.AddHeader("Access-Control-Allow-Credentials", "true");

@@ -18,18 +18,21 @@ namespace PrilaRo.Mes.DBMServer.Tests
         public void CrossOriginCallsAreAllowed()
         {
             var preflight = new HttpRequestMessage(HttpMethod.Options, Backend.Services + "PPEntitiesDataService.svc/GetSequenceNextValue");
-            preflight.Headers.Add("Origin", "http://client.example");
+            preflight.Headers.Add("Origin", "http://localhost");
             var plainPreflight = new HttpRequestMessage(HttpMethod.Options, preflight.RequestUri);
-            plainPreflight.Headers.Add("Origin", "http://client.example");
+            plainPreflight.Headers.Add("Origin", "http://localhost");
             preflight.Headers.Add("Access-Control-Request-Headers", "X-Mes-Client");
             var call = new HttpRequestMessage(HttpMethod.Get, Backend.Services + "PPEntitiesDataService.svc/GetSequenceNextValue?sequenceName='PO_SEQ_NO'");
-            call.Headers.Add("Origin", "http://client.example");
+            call.Headers.Add("Origin", "http://localhost");
+            var foreignCall = new HttpRequestMessage(HttpMethod.Get, call.RequestUri);
+            foreignCall.Headers.Add("Origin", "http://foreign.example");
 
             HttpResponseMessage answer = Backend.Http.SendAsync(preflight).Result;
             HttpResponseMessage plainAnswer = Backend.Http.SendAsync(plainPreflight).Result;
             HttpResponseMessage callAnswer = Backend.Http.SendAsync(call).Result;
+            HttpResponseMessage foreignAnswer = Backend.Http.SendAsync(foreignCall).Result;
 
-            Assert.Equal("http://client.example", Header(answer, "Access-Control-Allow-Origin"));
+            Assert.Equal("http://localhost", Header(answer, "Access-Control-Allow-Origin"));
             Assert.Equal("true", Header(answer, "Access-Control-Allow-Credentials"));
             Assert.Equal("GET, POST, PUT, DELETE, PATCH", Header(answer, "Access-Control-Allow-Methods"));
             Assert.Equal("86400", Header(answer, "Access-Control-Max-Age"));
@@ -37,10 +40,12 @@ namespace PrilaRo.Mes.DBMServer.Tests
             Assert.Equal("text/plain", answer.Content.Headers.ContentType.MediaType);
             Assert.Empty(answer.Content.ReadAsByteArrayAsync().Result);
             Assert.Equal("Content-Type,SOAPAction,Accept,Origin", Header(plainAnswer, "Access-Control-Allow-Headers"));
-            Assert.Equal("http://client.example", Header(callAnswer, "Access-Control-Allow-Origin"));
+            Assert.Equal("http://localhost", Header(callAnswer, "Access-Control-Allow-Origin"));
             Assert.Equal("true", Header(callAnswer, "Access-Control-Allow-Credentials"));
             Assert.Null(Header(callAnswer, "Access-Control-Allow-Methods"));
             Assert.True(callAnswer.IsSuccessStatusCode);
+            Assert.Null(Header(foreignAnswer, "Access-Control-Allow-Origin"));
+            Assert.Null(Header(foreignAnswer, "Access-Control-Allow-Credentials"));
         }
 
         [Fact]
