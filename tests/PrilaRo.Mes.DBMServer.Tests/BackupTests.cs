@@ -1,6 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.ServiceModel;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using PrilaRo.Mes.DBMServer.Services;
 using Xunit;
@@ -41,6 +44,36 @@ namespace PrilaRo.Mes.DBMServer.Tests
             Assert.Equal(File.ReadAllText(Path.Combine(Backend.Root, "src/App_Data/Backup/all_exp.log")), (string)backup["EXP_LOG"]);
             Assert.True(download.AResult, download.ErrorMessage);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Backend.Root, "src/App_Data/Backup", fileName)), downloaded.ToArray());
+            Assert.Empty(Directory.GetFiles(Path.Combine(Backend.Root, "src/BatchTemp")));
+        }
+
+        [Fact]
+        public void FailedExportIsReportedAsFailed()
+        {
+            // Folders in the place of the next seconds' dump files make the export fail.
+            DateTime next = DateTime.Now.AddSeconds(1);
+            string[] dumpFiles = Enumerable.Range(0, 10).Select(s => Path.Combine(Backend.Root, "src/App_Data/Backup", "PRODDB_DP" + next.AddSeconds(s).ToString("yyyyMMddHHmmss") + ".dmp")).ToArray();
+            JObject backup;
+            try
+            {
+                foreach (string dumpFile in dumpFiles)
+                {
+                    Directory.CreateDirectory(dumpFile);
+                }
+                Thread.Sleep(1000 - next.Millisecond);
+                backup = Backup();
+            }
+            finally
+            {
+                foreach (string dumpFile in dumpFiles)
+                {
+                    Directory.Delete(dumpFile);
+                }
+            }
+
+            Assert.False((bool)backup["STATUS"]);
+            Assert.Contains("退出代码：1", (string)backup["ERROR_MSG"]);
+            Assert.Null((string)backup["FILE_NAME"]);
         }
 
         [Fact]

@@ -122,9 +122,23 @@ namespace PrilaRo.Mes.DBMServer.Services.DBManage
                 backupProcess.StartInfo.FileName = "cmd.exe";
                 backupProcess.StartInfo.Arguments = "/c \"" + HostingEnvironment.MapPath(batchFilePath) + "\"";
                 backupProcess.StartInfo.CreateNoWindow = true;
-                backupProcess.Start();
-                backupProcess.WaitForExit();
+                try
+                {
+                    backupProcess.Start();
+                    backupProcess.WaitForExit();
+                }
+                finally
+                {
+                    //批处理文件中含数据库口令，执行后即删除
+                    File.Delete(HostingEnvironment.MapPath(batchFilePath));
+                }
+                int exitCode = backupProcess.ExitCode;
                 backupProcess.Close();
+
+                if (exitCode != 0)
+                {
+                    throw new Exception(string.Format("备份进程异常退出，退出代码：{0}", exitCode));
+                }
 
                 string expLogContent = ReadTextFileContent(backupLogPath);
 
