@@ -33,7 +33,7 @@ namespace PrilaRo.Mes.DBMServer.Services
             config.SetEntitySetAccessRule("*", EntitySetRights.All);
             config.SetServiceOperationAccessRule("*", ServiceOperationRights.All);          
             config.SetEntitySetPageSize("*", 100);
-            config.UseVerboseErrors = true;
+            config.UseVerboseErrors = false;
             config.DataServiceBehavior.MaxProtocolVersion = DataServiceProtocolVersion.V2;
         }
 
@@ -201,6 +201,8 @@ namespace PrilaRo.Mes.DBMServer.Services
 
         private void RegisterUserToDatabase()
         {
+            //变更集会重新注册会话，先注销请求已注册的会话
+            UnregisterUserFromDatabase();
             try
             {
                 //获取实体连接的标识

@@ -50,7 +50,7 @@ namespace PrilaRo.Mes.DBMServer.Services
             config.SetEntitySetAccessRule("*", EntitySetRights.All);
             config.SetServiceOperationAccessRule("*", ServiceOperationRights.All);
             config.SetEntitySetPageSize("*", 100);
-            config.UseVerboseErrors = true;
+            config.UseVerboseErrors = false;
             //配置WCF Data Service响应的数据包中的协议版本(用于支持WCF DataService中的批量操作)
             config.DataServiceBehavior.MaxProtocolVersion = DataServiceProtocolVersion.V3;
         }
@@ -498,6 +498,8 @@ namespace PrilaRo.Mes.DBMServer.Services
         /// </summary>
         private void RegisterUserToDatabase()
         {
+            // A changeset registers anew over the request's session: release that one first.
+            this.UnregisterUserFromDatabase();
             try
             {
                 m_sessionId = this.CurrentDataSource.RegisterUserSession(HttpContext.Current.User.Identity.Name);

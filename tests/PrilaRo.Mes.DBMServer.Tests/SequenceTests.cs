@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -28,14 +29,16 @@ namespace PrilaRo.Mes.DBMServer.Tests
         {
             var emptyName = Backend.GetError(service + "/GetSequenceNextValue?sequenceName=''");
             var zeroCount = Backend.GetError(service + "/GetSequenceNextValues?sequenceName='PO_SEQ_NO'&count=0");
-            var unknownSequence = Backend.GetError(service + "/GetSequenceNextValue?sequenceName='NO_SUCH_SEQ'");
+            HttpResponseMessage unknownSequence = Backend.Send(HttpMethod.Get, service + "/GetSequenceNextValue?sequenceName='NO_SUCH_SEQ'");
+            JToken unknownSequenceError = JObject.Parse(unknownSequence.Content.ReadAsStringAsync().Result)["error"];
 
             Assert.Equal(500, emptyName.Item1);
             Assert.Contains("sequenceName", emptyName.Item2);
             Assert.Equal(500, zeroCount.Item1);
             Assert.Contains("count", zeroCount.Item2);
-            Assert.Equal(500, unknownSequence.Item1);
-            Assert.Contains("no_such_seq", unknownSequence.Item2);
+            Assert.Equal(500, (int)unknownSequence.StatusCode);
+            Assert.Contains("no_such_seq", (string)unknownSequenceError["message"]);
+            Assert.Equal(JTokenType.Null, unknownSequenceError["innererror"].Type);
         }
     }
 }
