@@ -21,7 +21,7 @@ namespace PrilaRo.Mes.DBMServer.Services
         public const string PO_SEQ_NO = "PO_SEQ_NO";
         public const string PP_SEQ_NO = "PP_SEQ_NO";
         public const string PPA_SEQ_NO = "PPA_SEQ_NO";
-        public const string PPS_SEQ_NO = "PPA_SEQ_NO";
+        public const string PPS_SEQ_NO = "PPS_SEQ_NO";
         public const string QC_SEQ_NO = "QC_SEQ_NO";
         public const string STF_SEQ_NO = "STF_SEQ_NO";
         public const string SYS_SEQ_NO = "SYS_SEQ_NO";

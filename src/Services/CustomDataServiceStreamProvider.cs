@@ -387,8 +387,9 @@ namespace PrilaRo.Mes.DBMServer.Services
                 {
                     Directory.CreateDirectory(dirName);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new DataServiceException(string.Format("Create stream folder '{0}' failed.", dirName), ex);
                 }
             }
 

@@ -386,8 +386,9 @@ namespace PrilaRo.Mes.DBMServer.Services
                 {
                     Directory.CreateDirectory(folder);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    throw new DataServiceException(string.Format("Create stream folder '{0}' failed.", folder), ex);
                 }
             }
 

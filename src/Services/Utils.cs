@@ -267,9 +267,9 @@ namespace PrilaRo.Mes.DBMServer.Services
                         }
                         if (createAlways)
                         {
-                            // Here fileInfo may point beside the executable, yet the original
-                            // filePath text is what gets returned.
-                            return CreateFile(fileInfo, filePath, throwOnError);
+                            // Here fileInfo may point beside the executable: its full path is
+                            // returned, where the file is created.
+                            return CreateFile(fileInfo, fileInfo.FullName, throwOnError);
                         }
                     }
                 }
