@@ -11,8 +11,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J7 and J8: the database backup of DBManageWebService, and its download through
-    /// StreamTransferService.
+    /// The database backup of DBManageWebService, and its download through StreamTransferService.
     /// </summary>
     public class BackupTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J2: the cascade deletes of PPEntitiesDataService.
+    /// The cascade deletes of PPEntitiesDataService.
     /// </summary>
     public class DeleteTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J12: the public interface helpers.
+    /// The public interface helpers.
     /// </summary>
     public class HelperTests
     {

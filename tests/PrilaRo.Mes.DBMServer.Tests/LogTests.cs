@@ -4,7 +4,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J11: log4net, configured at the application's start, writes the services' lines to the
+    /// log4net, configured at the application's start, writes the services' lines to the
     /// log file of Web.config.
     /// </summary>
     public class LogTests

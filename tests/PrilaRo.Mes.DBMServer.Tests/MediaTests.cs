@@ -10,8 +10,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J3 and J4: files of the media entities, kept by the services' stream providers; J5: reading
-    /// entity sets.
+    /// Files of the media entities, kept by the services' stream providers; reading entity sets.
     /// </summary>
     public class MediaTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J1: sequence numbers from both data services.
+    /// Sequence numbers from both data services.
     /// </summary>
     public class SequenceTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J6: each request registers its user's session in the database and unregisters it after,
+    /// Each request registers its user's session in the database and unregisters it after,
     /// a changeset's as well; $metadata registers none.
     /// </summary>
     public class SessionTests

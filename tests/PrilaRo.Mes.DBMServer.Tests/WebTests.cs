@@ -5,7 +5,7 @@ using Xunit;
 namespace PrilaRo.Mes.DBMServer.Tests
 {
     /// <summary>
-    /// J9: cross-origin calls; J10: the login cookie.
+    /// Cross-origin calls; the login cookie.
     /// </summary>
     public class WebTests
     {
