@@ -63,10 +63,10 @@ namespace PrilaRo.Mes.DBMServer.Services
             {
                 string filePath = GetEntityFilePath(m_cachedEntity);
 
-                var entity = m_objectContext.ObjectStateManager.GetObjectStateEntry(m_cachedEntity);
+                var objectStateEntry = m_objectContext.ObjectStateManager.GetObjectStateEntry(m_cachedEntity);
 
                 // 提交成功
-                if (entity.State == System.Data.Entity.EntityState.Unchanged)
+                if (objectStateEntry.State == System.Data.Entity.EntityState.Unchanged)
                 {
                     File.Copy(m_tempFilePath, filePath, true);
                     File.Delete(m_tempFilePath);
@@ -217,8 +217,8 @@ namespace PrilaRo.Mes.DBMServer.Services
                 throw new DataServiceException(500, "Internal Server Error: the Slug header is empty.");
             }
 
-            byte[] fileBytes = Utils.FromHexString(slugInHex);
-            string slug = Encoding.UTF8.GetString(fileBytes);
+            byte[] slugBytes = Utils.FromHexString(slugInHex);
+            string slug = Encoding.UTF8.GetString(slugBytes);
 
             List<string> requiredFields = entityObject.RequiredFields.ToList();
             int fieldCount = requiredFields.Count;
@@ -231,16 +231,16 @@ namespace PrilaRo.Mes.DBMServer.Services
                                       slug);
             }
 
-            decimal fileId = 0;
+            decimal fileNumber = 0;
             string filePath = slugValues[1];
-            if (!decimal.TryParse(slugValues[0], out  fileId)
+            if (!decimal.TryParse(slugValues[0], out  fileNumber)
                 || string.IsNullOrEmpty(filePath))
             {
                 throw CreateException(500,
                                       "Internal Server Error: the Slug header '{0}' is invalid.",
                                       slug);
             }
-            entityObject.FILE_NO = fileId;
+            entityObject.FILE_NO = fileNumber;
             entityObject.FILE_ID = Guid.NewGuid().ToString("N");
             entityObject.PATH = filePath;
             GetEntityFilePath(entityObject);

@@ -243,22 +243,22 @@ namespace PrilaRo.Mes.DBMServer.Services
 
             string slugText = Encoding.UTF8.GetString(slugData);
 
-            List<string> primaryKeyFields = entityObject.RequiredFields.ToList();
+            List<string> requiredFields = entityObject.RequiredFields.ToList();
 
-            int primaryKeyFieldCount = primaryKeyFields.Count;
+            int requiredFieldCount = requiredFields.Count;
 
-            string[] primaryKeyFieldValues = slugText.Split(':');
+            string[] slugValues = slugText.Split(':');
 
-            if (primaryKeyFieldValues.Length < primaryKeyFieldCount)
+            if (slugValues.Length < requiredFieldCount)
             {
                 throw CreateException(500, "Internal Server Error: the Slug header '{0}' is invalid.", slugText);
             }
 
             decimal fileNumber = 0;
 
-            string filePath = primaryKeyFieldValues[1];
+            string filePath = slugValues[1];
 
-            if (!decimal.TryParse(primaryKeyFieldValues[0], out fileNumber) || string.IsNullOrEmpty(filePath))
+            if (!decimal.TryParse(slugValues[0], out fileNumber) || string.IsNullOrEmpty(filePath))
             {
                 throw CreateException(500, "Internal Server Error: the Slug header '{0}' is invalid.", slugText);
             }
@@ -269,14 +269,14 @@ namespace PrilaRo.Mes.DBMServer.Services
 
             entityObject.PATH = filePath;
 
-            if (primaryKeyFieldCount > 2)
+            if (requiredFieldCount > 2)
             {
-                primaryKeyFields.Remove("FILE_NO");
-                primaryKeyFields.Remove("FILE_ID");
+                requiredFields.Remove("FILE_NO");
+                requiredFields.Remove("FILE_ID");
 
-                for (int i = 0; i < primaryKeyFields.Count; i++)
+                for (int i = 0; i < requiredFields.Count; i++)
                 {
-                    HandleEntityExtraRequiredField(entityObject, primaryKeyFields[i], primaryKeyFieldValues[2 + i]);
+                    HandleEntityExtraRequiredField(entityObject, requiredFields[i], slugValues[2 + i]);
                 }
             }
         }
