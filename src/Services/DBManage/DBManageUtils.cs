@@ -196,7 +196,7 @@ namespace PrilaRo.Mes.DBMServer.Services.DBManage
         /// 产生Oracle备份命令行
         /// </summary>
         /// <returns>Oracle备份命令行</returns>
-        private static string GenerateOracleBackupCommand(string dmpFilePath, string logFilePath, string dbID, string dbPassword)
+        private static string GenerateOracleBackupCommand(string dmpFileName, string logFileName, string dbID, string dbPassword)
         {
             try
             {
@@ -217,7 +217,7 @@ namespace PrilaRo.Mes.DBMServer.Services.DBManage
                 var exeSection = exeFilePath + inputSection + expMode;
 
                 //输出，拼接输出项
-                var backupCommand = exeSection + " dumpfile=" + dmpFilePath + " logfile=" + logFilePath;
+                var backupCommand = exeSection + " dumpfile=" + dmpFileName + " logfile=" + logFileName;
 
                 return backupCommand;
 
