@@ -11,8 +11,7 @@ namespace PrilaRo.Mes.DBMServer
             InterfaceResult obj = new InterfaceResult();
             obj.ResultCode = result ? "Y" : "N";
             obj.Message = message;
-            string msg = XmlSerializeUtil.Serializer(typeof(InterfaceResult), obj);
-            return msg;
+            return XmlSerializeUtil.Serializer(typeof(InterfaceResult), obj);
         }
 
         public static string GenerateInterfaceResult(bool result, string message, string dataArg01, string dataArg02, string dataArg03)
@@ -23,8 +22,7 @@ namespace PrilaRo.Mes.DBMServer
             obj.DataArg01 = dataArg01;
             obj.DataArg02 = dataArg02;
             obj.DataArg03 = dataArg03;
-            string msg = XmlSerializeUtil.Serializer(typeof(InterfaceResult), obj);
-            return msg;
+            return XmlSerializeUtil.Serializer(typeof(InterfaceResult), obj);
         }
     }
 

@@ -79,8 +79,7 @@ namespace PrilaRo.Mes.DBMServer.Services
 
         private void ProcessingPipeline_ProcessingRequest(object sender, System.Data.Services.DataServiceProcessingPipelineEventArgs e)
         {
-            var uri = e.OperationContext.AbsoluteRequestUri;
-            string url = uri.ToString();
+            string url = e.OperationContext.AbsoluteRequestUri.ToString();
             if (url.EndsWith("/$metadata") || url.EndsWith("/$metadata/"))
             {
                 return;

@@ -65,9 +65,7 @@ namespace PrilaRo.Mes.DBMServer.Services
 
                     log.Info(string.Format("[{0}]调用方法：{1}，响应结果：{2}", s_traceHeader, MethodInfo.GetCurrentMethod().Name, response));
 
-                    string jsonResult = JsonConvert.SerializeObject(response);
-
-                    return jsonResult;
+                    return JsonConvert.SerializeObject(response);
 
                 }
                 catch (Exception ex)
@@ -79,9 +77,7 @@ namespace PrilaRo.Mes.DBMServer.Services
                     //存放操作结果以供返回
                     var response = new BackupResponse() { STATUS = false, ERROR_MSG = failureMsg };
 
-                    string jsonResult = JsonConvert.SerializeObject(response);
-
-                    return jsonResult;
+                    return JsonConvert.SerializeObject(response);
                 }
             }
 

@@ -76,10 +76,8 @@ namespace PrilaRo.Mes.DBMServer.Services
         {
             Type ppEntitiesType = this.LoadPPEntitiesType();
 
-            object entities = Activator.CreateInstance(ppEntitiesType);
-
             //返回数据访问对象
-            return entities as PPEntities;
+            return Activator.CreateInstance(ppEntitiesType) as PPEntities;
         }
 
         /// <summary>
@@ -133,8 +131,6 @@ namespace PrilaRo.Mes.DBMServer.Services
             {
                 return;
             }
-
-            string ipAddress = HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
 
             this.VerifyUserAuthenticated();
 

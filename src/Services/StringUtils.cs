@@ -27,8 +27,7 @@ namespace PrilaRo.Mes.DBMServer.Services
             }
 
 
-            string str = source.Substring(0, resLength);
-            return str + suffix;
+            return source.Substring(0, resLength) + suffix;
         }
     }
 }

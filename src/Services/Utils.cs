@@ -298,8 +298,7 @@ namespace PrilaRo.Mes.DBMServer.Services
                 }
                 // CreateNew throws if the file already exists; the handle is opened only to create
                 // the file and is closed at once.
-                var stream = file.Open(FileMode.CreateNew, FileAccess.ReadWrite);
-                using (stream)
+                using (file.Open(FileMode.CreateNew, FileAccess.ReadWrite))
                 {
                     return filePath;
                 }
