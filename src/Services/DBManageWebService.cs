@@ -39,7 +39,7 @@ namespace PrilaRo.Mes.DBMServer.Services
         /// <summary>
         /// 数据库管理操作互斥锁
         /// </summary>
-        private static object m_lockDBBackup = new object();
+        private static object s_lockDBBackup = new object();
 
         /// <summary>
         /// 备份当前所连接的数据，并以JSON字符串形式返回操作结果
@@ -48,7 +48,7 @@ namespace PrilaRo.Mes.DBMServer.Services
         [WebMethod]
         public string BackupCurrentDatabase()
         {
-            lock (m_lockDBBackup)
+            lock (s_lockDBBackup)
             {
                 try
                 {
